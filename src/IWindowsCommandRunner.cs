@@ -1,0 +1,9 @@
+/*
+ * Contract for a Windows command runner with one parameterless Run method.
+ */
+namespace Eltador.PluginRegistration;
+
+public interface IWindowsCommandRunner
+{
+    void Run();
+}

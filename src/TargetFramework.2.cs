@@ -1,0 +1,7 @@
+namespace Eltador.PluginRegistration;
+
+public enum TargetFramework
+{
+    Net48,
+    Net8Windows7,
+}
