@@ -11,9 +11,6 @@ using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using Eltador.Core;
 using Eltador.FileSystem;
-using Eltador.PluginRegistration.Archicad;
-using Eltador.PluginRegistration.Sketchup;
-using Eltador.PluginRegistration.Vectorworks;
 using Eltador.Registry;
 using Rhino = Eltador.PluginRegistration.Rhino;
 

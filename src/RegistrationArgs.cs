@@ -33,11 +33,11 @@ public record RegistrationArgs(
 					// Value flags read the following argument and advance i past it, so the loop
 					// does not treat the value as a flag.
 					packageDirectory = args[++i];
-					resolver = new NugetPackagePathResolver(packageDirectory, isPortable: false);
+					resolver = new NugetPackagePathResolver(packageDirectory, isPortableBuild: false);
 					break;
 				case "--nuget-portable":
 					packageDirectory = args[++i];
-					resolver = new NugetPackagePathResolver(packageDirectory, isPortable: true);
+					resolver = new NugetPackagePathResolver(packageDirectory, isPortableBuild: true);
 					break;
 				case "--local-repo":
 					packageDirectory = args[++i];
