@@ -3,7 +3,7 @@
  * temporary folder and points HOME, PATH and the macOS stand-ins in stubs/ at it until disposed.
  * The tests change these process-wide values, so none of them runs in parallel with another.
  */
-using System.Text;
+using Claunia.PropertyList;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -78,20 +78,10 @@ public sealed class Sandbox : IDisposable
 	/// </summary>
 	public string Application(string folder, string name, string version)
 	{
-		string bundle = Folder("Applications", folder, name + ".app");
-		WriteFile(Plist(("CFBundleName", name), ("CFBundleShortVersionString", version)), "Applications", folder, name + ".app", "Contents", "Info.plist");
-		return bundle;
-	}
-
-	public static string Plist(params (string Key, string Value)[] entries)
-	{
-		var xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\">\n<dict>\n");
-		foreach (var (key, value) in entries)
-		{
-			xml.Append($"<key>{key}</key><string>{value}</string>\n");
-		}
-
-		return xml.Append("</dict>\n</plist>\n").ToString();
+		string bundle = Folder("Applications", folder, name + ".app", "Contents");
+		var info = new NSDictionary { ["CFBundleName"] = new NSString(name), ["CFBundleShortVersionString"] = new NSString(version) };
+		PropertyListParser.SaveAsXml(info, new FileInfo(Path.Combine(bundle, "Info.plist")));
+		return Path.GetDirectoryName(bundle)!;
 	}
 
 	public void Dispose()
