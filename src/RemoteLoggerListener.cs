@@ -28,6 +28,7 @@ public class RemoteLoggerListener : Disposable
 	private readonly NamedPipeServerStream _server;
 	private readonly StreamReader _reader;
 	private readonly List<string> _logs = [];
+	private Task? _connection;
 	#endregion
 
 	#region Public Methods
@@ -55,12 +56,9 @@ public class RemoteLoggerListener : Disposable
 				this.ReadProcessOutput();
 			} while (!process.WaitForExit(20));
 
-			if (process.ExitCode == 0)
-				return true;
-
-			// Output any remaining logs in case of a failure
+			// Output any remaining logs, also of a child that connected and wrote just before exiting
 			this.ReadProcessOutput();
-			return false;
+			return process.ExitCode == 0;
 		}
 		finally
 		{
@@ -76,9 +74,12 @@ public class RemoteLoggerListener : Disposable
 		// long-running processes.
 		if (!this._server.IsConnected)
 		{
-			// Blocks with no timeout until a client connects; later calls skip this once the
+			// Waits up to 20 ms for a client and returns when none came, so the caller's loop
+			// ends when a child exits without connecting; later calls skip this once the
 			// connection is up.
-			this._server.WaitForConnection();
+			this._connection ??= this._server.WaitForConnectionAsync();
+			if (!this._connection.Wait(20))
+				return;
 		}
 
 		while (this._reader.Peek() != -1)

@@ -51,8 +51,18 @@ public class RemoteLoggerWriter : Disposable, ILogger
 	#region Private Methods
 	private bool TryConnect()
 	{
+		// A client left from a broken connection is released before it is replaced.
+		this._client?.Dispose();
 		this._client = new NamedPipeClientStream(this._serverName);
-		this._client.Connect(TimeSpan.FromSeconds(30));
+		try
+		{
+			this._client.Connect(TimeSpan.FromSeconds(30));
+		}
+		catch (TimeoutException)
+		{
+			// No listener came within the time; the client stays unconnected.
+		}
+
 		if (this._client.IsConnected)
 		{
 			// AutoFlush pushes each line into the pipe as it is written, so the listener's polling
@@ -105,12 +115,12 @@ public class RemoteLoggerWriter : Disposable, ILogger
 		// PlatformNotSupportedException.
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
 		{
-			_ = RunWithTimeoutAsync(new Task<bool>(() =>
+			RunWithTimeoutAsync(Task.Run(() =>
 			{
 				// This blocks until the remote process has read the full data in the pipe.
 				this._client?.WaitForPipeDrain();
 				return true;
-			}), timeout).ConfigureAwait(true);
+			}), timeout).GetAwaiter().GetResult();
 		}
 		else if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
 		{

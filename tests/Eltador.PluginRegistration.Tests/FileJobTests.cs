@@ -81,6 +81,17 @@ public class FileJobTests
 		listener.RunWithProcess(startInfo, sandbox.Logger);
 
 		Assert.Contains(sandbox.Logger.Lines, line => line.EndsWith(" | Information | All plugins have been registered successfully."));
+
+		// A child that fails before it connects ends the run instead of leaving the listener waiting.
+		using var unconnected = new RemoteLoggerListener(pipeName + "-unconnected");
+		Assert.False(unconnected.RunWithProcess(new ProcessStartInfo("dotnet", [startInfo.ArgumentList[0], "--bogus"]) { RedirectStandardOutput = true }, sandbox.Logger));
+	}
+
+	[Fact]
+	public void RemoteLoggerWriter_StaysUnconnectedWhenNoListenerComesWithinItsWait()
+	{
+		// Each attempt waits 30 seconds for the listener before it gives up.
+		Assert.Null(Record.Exception(() => new RemoteLoggerWriter("eltador-tests-" + Guid.NewGuid().ToString("N")[..8]).Dispose()));
 	}
 
 	[Fact]
