@@ -29,21 +29,21 @@ public record RegistrationArgs(
 		{
 			switch (args[i])
 			{
-				case "--nuget":
+				case "--nuget" when i + 1 < args.Length:
 					// Value flags read the following argument and advance i past it, so the loop
 					// does not treat the value as a flag.
 					packageDirectory = args[++i];
 					resolver = new NugetPackagePathResolver(packageDirectory, isPortableBuild: false);
 					break;
-				case "--nuget-portable":
+				case "--nuget-portable" when i + 1 < args.Length:
 					packageDirectory = args[++i];
 					resolver = new NugetPackagePathResolver(packageDirectory, isPortableBuild: true);
 					break;
-				case "--local-repo":
+				case "--local-repo" when i + 1 < args.Length:
 					packageDirectory = args[++i];
 					resolver = new LocalRepositoryPathResolver(packageDirectory, BuildMode.Configuration);
 					break;
-				case "--remote-logger":
+				case "--remote-logger" when i + 1 < args.Length:
 					remoteLogger = args[++i];
 					break;
 				case "--all-users":
@@ -53,7 +53,8 @@ public record RegistrationArgs(
 					unregisterOnly = true;
 					break;
 				default:
-					// Any unrecognised token, including a stray value, fails the whole parse.
+					// Any unrecognised token, including a stray value or a value flag missing its value,
+					// fails the whole parse.
 					registrationArgs = null;
 					return false;
 			}

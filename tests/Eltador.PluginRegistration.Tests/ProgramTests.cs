@@ -31,7 +31,8 @@ public class ProgramTests
 	[Theory]
 	[InlineData("--nuget", "packages", "--verbose")]
 	[InlineData("--all-users", "--unregister")]
-	public void TryParse_FailsOnAnUnknownTokenOrWithoutSource(params string[] arguments)
+	[InlineData("--nuget", "packages", "--remote-logger")]
+	public void TryParse_FailsOnAnUnknownTokenAMissingValueOrWithoutSource(params string[] arguments)
 	{
 		Assert.False(RegistrationArgs.TryParse(arguments, out var args));
 		Assert.Null(args);
