@@ -111,7 +111,7 @@ partial class ArchicadVersionParser
 		{
 			// Equal values, including two missing ones, count as Both and leave the text fields
 			// unchosen; a single missing value takes the other side's; two different values give
-			// None, so nothing is appended and a warning is logged.
+			// None, so a warning is logged and the left value is kept.
 			DefinedVersionPart usedVersion = GetDefinedVersionPart(_left.Major, _right.Major, out int? majorVersion);
 			if (usedVersion != DefinedVersionPart.None && majorVersion != null)
 			{
@@ -121,6 +121,7 @@ partial class ArchicadVersionParser
 			else
 			{
 				_logger.LogWarning($"Reported major versions differ or are missing for two Archicads with the same execuatable path: {_left.FullVersion} vs. {_right.FullVersion}.");
+				KeepLeftOnConflict(usedVersion, _left.Major);
 			}
 		}
 
@@ -135,6 +136,7 @@ partial class ArchicadVersionParser
 			else
 			{
 				_logger.LogWarning($"Reported minor versions differ or are missing for two Archicads with the same execuatable path: {_left.FullVersion} vs. {_right.FullVersion}.");
+				KeepLeftOnConflict(usedVersion, _left.Minor);
 			}
 		}
 
@@ -149,6 +151,20 @@ partial class ArchicadVersionParser
 			else if (_left.Point.HasValue && _right.Point.HasValue)
 			{
 				_logger.LogWarning($"Reported point versions differ for two Archicads with the same execuatable path: {_left.FullVersion} vs. {_right.FullVersion}.");
+				KeepLeftOnConflict(usedVersion, _left.Point);
+			}
+		}
+
+		/// <summary>
+		/// Two different values keep the left one, as the prefix does, so the later components
+		/// stay at their positions; the text fields then come from the left side too.
+		/// </summary>
+		private void KeepLeftOnConflict(DefinedVersionPart usedVersion, int? leftPart)
+		{
+			if (usedVersion == DefinedVersionPart.None)
+			{
+				_version.Add(leftPart!.Value);
+				SetAdditionalParameters(DefinedVersionPart.Left);
 			}
 		}
 

@@ -33,7 +33,7 @@ namespace Eltador.PluginRegistration
             processStartInfo.RedirectStandardOutput = true;
             processStartInfo.RedirectStandardError = true;
 
-            var process = Process.Start(processStartInfo);
+            using var process = Process.Start(processStartInfo);
 
             var outputTask = process.StandardOutput.ReadToEndAsync();
             var errorTask = process.StandardError.ReadToEndAsync();

@@ -81,7 +81,7 @@ namespace Eltador.PluginRegistration
             processStartInfo.RedirectStandardOutput = true;
             processStartInfo.RedirectStandardError = true;
 
-            var process = Process.Start(processStartInfo)!;
+            using var process = Process.Start(processStartInfo)!;
             // Both pipes are drained concurrently before waiting. If the child filled one pipe
             // while the other was being read, it would block, and WaitForExit would never return.
             var readOutputTask = process.StandardOutput.ReadToEndAsync();

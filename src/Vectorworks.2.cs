@@ -179,10 +179,14 @@ namespace Eltador.PluginRegistration
 
                         // The sub key name is expected as "Vectorworks <year>", and the second
                         // space-separated token is parsed as the year. A name such as
-                        // "VectorworksX" has no second token and throws. A non-numeric second
-                        // token also throws.
-                        var version = new VectorworksVersion(
-                            int.Parse(vectorworksSubKayName.Split().ElementAt(1)));
+                        // "VectorworksX" has no second token and is skipped, as is a name whose
+                        // second token is not numeric.
+                        if (vectorworksSubKayName.Split() is not [_, var yearText, ..] || !int.TryParse(yearText, out var year))
+                        {
+                            continue;
+                        }
+
+                        var version = new VectorworksVersion(year);
 
                         if (version < MinWinVersion)
                         {
@@ -597,12 +601,27 @@ namespace Eltador.PluginRegistration
                     return;
                 }
 
-                // An exception thrown on this thread is not caught or rethrown here, and it is not
-                // seen by the Join below.
-                var setupThread = new Thread(CreateLinkInternal);
+                // An exception thrown on this thread is kept and rethrown here after the Join, as
+                // it would be from the inline call.
+                Exception threadException = null;
+                var setupThread = new Thread(() =>
+                {
+                    try
+                    {
+                        CreateLinkInternal();
+                    }
+                    catch (Exception exception)
+                    {
+                        threadException = exception;
+                    }
+                });
                 setupThread.SetApartmentState(ApartmentState.STA);
                 setupThread.Start();
                 setupThread.Join();
+                if (threadException != null)
+                {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(threadException);
+                }
             }
 
             public void Unregister(PluginRegistrationParameters parameters)

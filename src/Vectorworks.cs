@@ -691,10 +691,14 @@ public static class Vectorworks
                     }
 
                     // Subkeys are expected as Vectorworks, a space and the year, so for
-                    // Vectorworks 2025 the second whitespace-separated token gives 2025. A second
-                    // token that is not an integer makes int.Parse throw, and a name with no
-                    // second token makes the index throw.
-                    VectorworksVersion version = new VectorworksVersion(int.Parse(subKeyName.Split()[1]));
+                    // Vectorworks 2025 the second whitespace-separated token gives 2025. A subkey
+                    // with no second token, or one that is not an integer, is skipped.
+                    if (subKeyName.Split() is not [_, var yearText, ..] || !int.TryParse(yearText, out int year))
+                    {
+                        continue;
+                    }
+
+                    VectorworksVersion version = new VectorworksVersion(year);
                     if (version < MinWinVersion)
                     {
                         _logger.LogDebug($"{subKeyName} sub key skipped, version {version.Year} in '{vectorworksKey.GetPath()}'.");

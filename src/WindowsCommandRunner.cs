@@ -43,7 +43,7 @@ namespace Eltador.PluginRegistration
                 return;
             }
             
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {

@@ -49,8 +49,12 @@ public static partial class Sketchup
                     }
 
                     // Split with no arguments splits on whitespace, so "SketchUp 2024" gives 2024.
-                    // A name without a numeric second word throws and ends the enumeration.
-                    var version = int.Parse(subKeyName.Split()[1]);
+                    // A name without a numeric second word is skipped.
+                    if (subKeyName.Split() is not [_, var yearText, ..] || !int.TryParse(yearText, out var version))
+                    {
+                        continue;
+                    }
+
                     if (version < 2017)
                     {
                         _logger.LogDebug($"{subKeyName} sub key skipped, version {version} in '{sketchupKey.GetPath()}'.");

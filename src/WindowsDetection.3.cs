@@ -45,8 +45,11 @@ public static partial class Sketchup
                     }
 
                     // Assumes the form "SketchUp XYZ"; a name without a space-separated numeric
-                    // second part makes Split()[1] or int.Parse throw.
-                    var version = int.Parse(subKeyName.Split()[1]); // -> from "SketchUp XYZ"
+                    // second part is skipped.
+                    if (subKeyName.Split() is not [_, var yearText, ..] || !int.TryParse(yearText, out var version)) // -> from "SketchUp XYZ"
+                    {
+                        continue;
+                    }
                     // Registry keys carry the year, so the cutoff is 2016, matching the earliest
                     // version registered on Windows.
                     if (version < 2016)

@@ -155,7 +155,7 @@ public static partial class Archicad
 		/// </summary>
 		private (string? Path, bool UseDefaultLocation) FindAddOnFolderpath(IRegistryKey installKey, string archicadExecutablePath, ArchicadVersionParser.ArchicadVersion version)
 		{
-			installKey.TryOpenSubKey("Add-On Manager", out var addOnManagerKey);
+			using IRegistryKey? addOnManagerKey = installKey.TryOpenSubKey("Add-On Manager", out var key) ? key : null;
 			bool useDefaultLocation = true;
 			if (addOnManagerKey?.GetValue("Actual Path") is not string addOnFolderPath || string.IsNullOrEmpty(addOnFolderPath))
 			{

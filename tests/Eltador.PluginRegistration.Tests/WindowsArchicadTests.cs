@@ -156,7 +156,7 @@ public class WindowsArchicadTests
 	}
 
 	[Fact]
-	public void MergeVersions_KeepsAgreeingPartsAndWarnsAboutConflictingMajors()
+	public void MergeVersions_KeepsAgreeingPartsAndTheLeftOfConflictingOnes()
 	{
 		var logger = new ListLogger();
 		var parser = new ArchicadVersionParser(logger);
@@ -169,7 +169,12 @@ public class WindowsArchicadTests
 		Assert.Equal([28, 0, 1, 5000], merged.Version);
 		Assert.Equal(("Archicad", "28.0.1.5000"), (merged.Prefix, merged.FullVersion));
 
-		Assert.Equal([0, 1], ArchicadVersionParser.MergeVersions(left, other, logger).Version);
+		// Conflicting components keep the left one, so the later components stay at their positions.
+		Assert.Equal([28, 0, 1], ArchicadVersionParser.MergeVersions(left, other, logger).Version);
 		Assert.Contains(logger.Lines, line => line.StartsWith("Warning | Reported major versions differ"));
+		Assert.True(parser.TryParse("Archicad 28.2.1", out var update));
+		var mergedMinor = ArchicadVersionParser.MergeVersions(left, update, logger);
+		Assert.Equal([28, 0, 1], mergedMinor.Version);
+		Assert.Equal("28.0.1 INT", mergedMinor.FullVersion);
 	}
 }

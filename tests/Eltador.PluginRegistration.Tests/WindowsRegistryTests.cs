@@ -117,6 +117,7 @@ public class WindowsRegistryTests
 		vectorworks.CreateSubKey(@"Vectorworks 2025\InstallPath").SetValue(null!, @"C:\VW2025", RegistryValueKind.String);
 		vectorworks.CreateSubKey(@"Vectorworks 2023\InstallPath").SetValue(null!, @"C:\VW2023", RegistryValueKind.String);
 		vectorworks.CreateSubKey(@"Viewer 2025\InstallPath").SetValue(null!, @"C:\Viewer", RegistryValueKind.String);
+		vectorworks.CreateSubKey(@"Vectorworks Viewer\InstallPath").SetValue(null!, @"C:\Viewer", RegistryValueKind.String);
 
 		Assert.Equal(
 			[new DetectedCadInstallation("Vectorworks", "2025", Path.Combine(@"C:\VW2025", "Vectorworks2025.exe"))],
@@ -147,6 +148,7 @@ public class WindowsRegistryTests
 		sketchup.CreateSubKey(@"SketchUp 2025\InstallLocation").SetValue(null!, @"C:\SketchUp 2025\", RegistryValueKind.String);
 		sketchup.CreateSubKey(@"SketchUp 2016\InstallLocation").SetValue(null!, @"C:\SketchUp 2016\", RegistryValueKind.String);
 		sketchup.CreateSubKey(@"LayOut 2024\InstallLocation").SetValue(null!, @"C:\LayOut\", RegistryValueKind.String);
+		sketchup.CreateSubKey(@"SketchUp Viewer\InstallLocation").SetValue(null!, @"C:\Viewer\", RegistryValueKind.String);
 
 		Assert.Equal(
 			[
