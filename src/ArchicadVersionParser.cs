@@ -22,19 +22,19 @@ partial class ArchicadVersionParser
 	/// <summary>
 	/// The prefix match ignores case through the inline (?i) but keeps its original casing, and
 	/// full_version is the numeric run plus everything after it, so "Archicad 27.3.1 INT" gives
-	/// _version "27.3.1", additional_data "INT" and full_version "27.3.1 INT".
+	/// version "27.3.1", additional_data "INT" and full_version "27.3.1 INT".
 	/// </summary>
-	[GeneratedRegex(@"^(?<prefix>(?i)Archicad)\s*(?<full_version>(?<_version>[\d\._]+)\s*(?<additional_data>.*))$", RegexOptions.Compiled)]
+	[GeneratedRegex(@"^(?<prefix>(?i)Archicad)\s*(?<full_version>(?<version>[\d\._]+)\s*(?<additional_data>.*))$", RegexOptions.Compiled)]
 	private static partial Regex GetVersionParser();
 
-	public bool TryParse(string fullVersionString, [NotNullWhen(true)] out ArchicadVersion? _version)
+	public bool TryParse(string fullVersionString, [NotNullWhen(true)] out ArchicadVersion? version)
 	{
 		// Text that does not match returns false without logging, for example when it has no
 		// Archicad prefix or no number after it.
-		var _match = GetVersionParser().Match(fullVersionString);
-		if (!_match.Success)
+		var match = GetVersionParser().Match(fullVersionString);
+		if (!match.Success)
 		{
-			_version = null;
+			version = null;
 			return false;
 		}
 
@@ -43,15 +43,15 @@ partial class ArchicadVersionParser
 			// Dots and underscores both separate components, so "27_3.1" becomes 27, 3, 1; an
 			// empty piece from "27..3" or a trailing dot makes int.Parse throw, as does a
 			// component too large for int, and the catch below turns that into false.
-			var versionString = _match.Groups["_version"].Value.Split(['.', '_']);
-			var versionItems = versionString.Select(int.Parse);
-			_version = new ArchicadVersion(_match.Groups["prefix"].Value, versionItems.ToArray(), _match.Groups["additional_data"].Value, _match.Groups["full_version"].Value);
+			var versionParts = match.Groups["version"].Value.Split(['.', '_']);
+			var versionItems = versionParts.Select(int.Parse);
+			version = new ArchicadVersion(match.Groups["prefix"].Value, versionItems.ToArray(), match.Groups["additional_data"].Value, match.Groups["full_version"].Value);
 			return true;
 		}
 		catch (Exception exception)
 		{
 			_logger.LogException(exception, "Failed to parse _version string " + fullVersionString + ".");
-			_version = null;
+			version = null;
 			return false;
 		}
 	}
@@ -85,7 +85,7 @@ partial class ArchicadVersionParser
 		public ArchicadVersion Merge()
 		{
 			this.MergePrefix();
-			this.MergeMajorversion();
+			this.MergeMajorVersion();
 			this.MergeMinorVersion();
 			this.MergePointVersion();
 			this.MergeSubPointVersion();
@@ -107,7 +107,7 @@ partial class ArchicadVersionParser
 			}
 		}
 
-		private void MergeMajorversion()
+		private void MergeMajorVersion()
 		{
 			// Equal values, including two missing ones, count as Both and leave the text fields
 			// unchosen; a single missing value takes the other side's; two different values give

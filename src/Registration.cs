@@ -157,11 +157,11 @@ public static partial class Sketchup
                 }
 
                 //All Users
-                var newSketchUpDirPath = GetSketchupDirectoryPath(true, version);
+                var allUsersSketchupDirectoryPath = GetSketchupDirectoryPath(true, version);
 
-                _logger.LogInformation($"Trying to unregister version {version} in '{newSketchUpDirPath}'...");
-                DeleteFiles(newSketchUpDirPath);
-                _logger.LogInformation($"Unregistered version {version} in '{newSketchUpDirPath}'.");
+                _logger.LogInformation($"Trying to unregister version {version} in '{allUsersSketchupDirectoryPath}'...");
+                DeleteFiles(allUsersSketchupDirectoryPath);
+                _logger.LogInformation($"Unregistered version {version} in '{allUsersSketchupDirectoryPath}'.");
             }
 
             _logger.LogInformation("Unregistering SketchUp finished.");

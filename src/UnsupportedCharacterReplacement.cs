@@ -33,9 +33,9 @@ public class UnsupportedCharacterReplacement
 
 	public static string ApplyAll(string input)
 	{
-		foreach (var unsupportedCharacter in AllReplacements)
+		foreach (var replacement in AllReplacements)
 		{
-			input = unsupportedCharacter.ApplyTo(input);
+			input = replacement.ApplyTo(input);
 		}
 
 		return input;

@@ -182,16 +182,16 @@ public static class Vectorworks
         /// </summary>
         protected bool TryCreateHardLinkToFile(string whereToPlaceIt, string originalFilePath)
         {
-            string tempFilePath = Path.Combine(whereToPlaceIt, Path.GetFileName(originalFilePath));
+            string targetFilePath = Path.Combine(whereToPlaceIt, Path.GetFileName(originalFilePath));
             // On Windows both paths get the extended-length prefix, so deep plug-in folders do not
             // hit the path length limit.
             if (OperatingSystem.IsWindows())
             {
-                tempFilePath = WindowsIgnoreMaxPathPrefix + tempFilePath;
+                targetFilePath = WindowsIgnoreMaxPathPrefix + targetFilePath;
                 originalFilePath = WindowsIgnoreMaxPathPrefix + originalFilePath;
             }
 
-            return FileSystemProvider.CreateFileHardLink(tempFilePath, originalFilePath);
+            return FileSystemProvider.CreateFileHardLink(targetFilePath, originalFilePath);
         }
 
         /// <summary>
@@ -199,8 +199,8 @@ public static class Vectorworks
         /// </summary>
         protected void CopyFile(string originalFilePath, string whereToPlaceIt)
         {
-            string tempFilePath = Path.Combine(whereToPlaceIt, Path.GetFileName(originalFilePath));
-            FileSystemProvider.Copy(originalFilePath, tempFilePath, true);
+            string targetFilePath = Path.Combine(whereToPlaceIt, Path.GetFileName(originalFilePath));
+            FileSystemProvider.Copy(originalFilePath, targetFilePath, true);
         }
 
         //Overriding this in derived classes because Win/Mac paths are different
@@ -523,15 +523,15 @@ public static class Vectorworks
             string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify);
             foreach (VectorworksVersion version in versions)
             {
-                string VwPluginPath = Path.Combine(userProfile,
+                string vwPluginPath = Path.Combine(userProfile,
                     "Library",
                     "Application Support",
                     "Vectorworks",
                     version.Year.ToString(),
                     "Plug-ins");
-                if (FileSystemProvider.DirectoryExists(VwPluginPath))
+                if (FileSystemProvider.DirectoryExists(vwPluginPath))
                 {
-                    yield return new RegisterTarget(version, VwPluginPath);
+                    yield return new RegisterTarget(version, vwPluginPath);
                 }
             }
         }

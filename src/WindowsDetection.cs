@@ -107,7 +107,7 @@ public static partial class Archicad
 			return installations;
 		}
 
-		private ArchicadInstallationParameters? InitArchicadInstallation(IRegistryKey archicadKey, string keyName, string achicadExecutablePathKey)
+		private ArchicadInstallationParameters? InitArchicadInstallation(IRegistryKey archicadKey, string keyName, string locationValueName)
 		{
 			// A key name that does not parse as a version is skipped without a log entry.
 			if (!new ArchicadVersionParser(_logger).TryParse(keyName, out ArchicadVersionParser.ArchicadVersion version))
@@ -130,8 +130,8 @@ public static partial class Archicad
 				// A missing or non-string location becomes an empty string. The add-on lookup
 				// receives the raw value before Archicad.exe is appended, which is why
 				// TryGetInstallFolder also accepts a folder.
-				var archicadExecutablePath = installKey!.GetValue(achicadExecutablePathKey) as string ?? string.Empty;
-				var (addOnPathInInstallKey, useDefaultLocation) = FindAddOnFolderpath(installKey, archicadExecutablePath, version);
+				var archicadExecutablePath = installKey!.GetValue(locationValueName) as string ?? string.Empty;
+				var (addOnPathInInstallKey, useDefaultLocation) = FindAddOnFolderPath(installKey, archicadExecutablePath, version);
 				string addedAs = string.IsNullOrEmpty(version.AdditionalData) ? string.Empty : $"as {version.Prefix} {string.Join('.', version.Version)}, ";
 				_logger.LogInformation($"Detected: {version.Prefix} {version.FullVersion} ({addedAs} in key '{keyName}'), at '{archicadExecutablePath}', Add-On path '{addOnPathInInstallKey}'.");
 
@@ -153,7 +153,7 @@ public static partial class Archicad
 		/// absent, and it is marked default only when Default Location equals %DEFAULT%. If the
 		/// install folder cannot be found, no folder is returned.
 		/// </summary>
-		private (string? Path, bool UseDefaultLocation) FindAddOnFolderpath(IRegistryKey installKey, string archicadExecutablePath, ArchicadVersionParser.ArchicadVersion version)
+		private (string? Path, bool UseDefaultLocation) FindAddOnFolderPath(IRegistryKey installKey, string archicadExecutablePath, ArchicadVersionParser.ArchicadVersion version)
 		{
 			using IRegistryKey? addOnManagerKey = installKey.TryOpenSubKey("Add-On Manager", out var key) ? key : null;
 			bool useDefaultLocation = true;

@@ -263,9 +263,9 @@ public static partial class Archicad
 
 		private static bool RegisterArchicadPlugin(int version, IRegistryKey archicadKey, IPathResolver pathResolver)
 		{
-			string nlResourceName = $"Eltador.Archicad.Plugin.Host{version}.apx";
-			string nlResourcePath = Path.Combine(
-				pathResolver.GetArchicadNativeFolder(version)!, nlResourceName);
+			string hostFileName = $"Eltador.Archicad.Plugin.Host{version}.apx";
+			string hostFilePath = Path.Combine(
+				pathResolver.GetArchicadNativeFolder(version)!, hostFileName);
 
 			// Missing Add-On Manager and Include keys are created. Failing to create either one
 			// reports this Archicad key as not registered.
@@ -292,7 +292,7 @@ public static partial class Archicad
 					// always exists because there is one more candidate than there are ids.
 					int addonId = Enumerable.Range(1, existingIds.Count + 1).First(x => !existingIds.Contains(x));
 
-					var value = "lan.flat:///" + nlResourcePath.Replace(Path.DirectorySeparatorChar, '/');
+					var value = "lan.flat:///" + hostFilePath.Replace(Path.DirectorySeparatorChar, '/');
 					includeKey.SetValue($"#{addonId}.", value, RegistryValueKind.String);
 
 					existingIds.Add(addonId);

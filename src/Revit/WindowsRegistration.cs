@@ -97,11 +97,11 @@ public class WindowsRegistration : IPluginRegistration
         void UnregisterSpecificDirectory(string revitBaseDirectoryPath, int version)
         {
             _logger.LogInformation($"Trying to unregister version {version} in '{revitBaseDirectoryPath}'...");
-            string revitRootDirectoryPath = Path.Combine(revitBaseDirectoryPath, RevitAddinFile);
+            string revitAddinFilePath = Path.Combine(revitBaseDirectoryPath, RevitAddinFile);
             // Deleting only an existing file makes a repeated unregister do nothing.
-            if (_fileSystemProvider.Exists(revitRootDirectoryPath))
+            if (_fileSystemProvider.Exists(revitAddinFilePath))
             {
-                _fileSystemProvider.Delete(revitRootDirectoryPath);
+                _fileSystemProvider.Delete(revitAddinFilePath);
             }
 
             _logger.LogInformation($"Unregistered version {version} in '{revitBaseDirectoryPath}'.");
@@ -128,10 +128,10 @@ public class WindowsRegistration : IPluginRegistration
         // Machine-wide folders move to Program Files from 2027 on, so 2026 resolves under the
         // common application-data folder and 2027 under Program Files; per-user always uses the
         // roaming application-data folder.
-        string base_path = Environment.GetFolderPath(shouldRegisterForAllUsers ?
+        string basePath = Environment.GetFolderPath(shouldRegisterForAllUsers ?
                 (version >= 2027 ? Environment.SpecialFolder.ProgramFiles : Environment.SpecialFolder.CommonApplicationData) :
                 Environment.SpecialFolder.ApplicationData); // per user
-        string[] revitDirectoryParts = [base_path, "Autodesk", "Revit", "Addins", version.ToString()];
+        string[] revitDirectoryParts = [basePath, "Autodesk", "Revit", "Addins", version.ToString()];
         return Path.Combine(revitDirectoryParts);
     }
 

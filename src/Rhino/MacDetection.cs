@@ -37,14 +37,14 @@ public class MacDetection : ICadDetection
             string versionString = (string)(NSString)rhino["version"];
             // Only the text before the first space is parsed, so "7.4 (7.4.21078)" gives "7.4" and
             // major version 7; the full string is still what gets yielded.
-            var fullVersion = Version.Parse(versionString.Split(' ', 2)[0]).Major;
+            var majorVersion = Version.Parse(versionString.Split(' ', 2)[0]).Major;
             string path = (string)(NSString)rhino["path"];
-            if (fullVersion < 6)
+            if (majorVersion < 6)
             {
-                _logger.LogDebug($"Skipped: {name} {fullVersion} ({versionString}) '{path}'.");
+                _logger.LogDebug($"Skipped: {name} {majorVersion} ({versionString}) '{path}'.");
                 continue;
             }
-            _logger.LogDebug($"Detected: {name} {fullVersion} ({versionString}) '{path}'.");
+            _logger.LogDebug($"Detected: {name} {majorVersion} ({versionString}) '{path}'.");
             yield return new DetectedCadInstallation
             {
                 Name = "Rhino",

@@ -239,13 +239,13 @@ public class MacRegistration : IPluginRegistration
         }
         catch (Exception ex)
         {
-            var wrapperForInstantiationOnly = new FailedUserRegistrationException($"Failed Rhino (un)registration for {userName}", ex, userName);
-            _logger.LogException(wrapperForInstantiationOnly);
+            var failure = new FailedUserRegistrationException($"Failed Rhino (un)registration for {userName}", ex, userName);
+            _logger.LogException(failure);
 
             // If this was the current user, we'll want to error out to the user
             if (userName.Equals(Environment.UserName, StringComparison.InvariantCultureIgnoreCase))
             {
-                throw wrapperForInstantiationOnly;
+                throw failure;
             }
 
             return false;
