@@ -44,7 +44,7 @@ public static partial class Sketchup
                 {
                     if (!subKeyName.StartsWith("SketchUp"))
                     {
-                        _logger.LogDebug($"{subKeyName} sub key skipped, it does not start with {"SketchUp"} in '{sketchupKey.GetPath()}'.");
+                        _logger.LogDebug($"{subKeyName} sub key skipped, it does not start with SketchUp in '{sketchupKey.GetPath()}'.");
                         continue;
                     }
 
@@ -66,7 +66,7 @@ public static partial class Sketchup
                         using (installLocationSubKey)
                         {
                             // Passing a null name reads the key's default value.
-                            if (installLocationSubKey.GetValue((string)null) is not string fullInstallPath)
+                            if (installLocationSubKey.GetValue(null) is not string fullInstallPath)
                             {
                                 _logger.LogWarning($"(Default) value is not a string in '{installLocationSubKey.GetPath()}'.");
                                 continue;

@@ -686,7 +686,7 @@ public static class Vectorworks
                 {
                     if (!subKeyName.StartsWith("Vectorworks"))
                     {
-                        _logger.LogDebug($"{subKeyName} sub key skipped, it does not start with {"Vectorworks"} in '{vectorworksKey.GetPath()}'.");
+                        _logger.LogDebug($"{subKeyName} sub key skipped, it does not start with Vectorworks in '{vectorworksKey.GetPath()}'.");
                         continue;
                     }
 
@@ -904,7 +904,7 @@ public static class Vectorworks
                 // A missing value is logged as a warning and ends the lookup for this key.
                 if (!generalKey.GetValueNames().Any(name => name == @"User Folder"))
                 {
-                    Logger.LogWarning($"'{@"User Folder"}' value does not exist in '{generalKey.GetPath()}'.");
+                    Logger.LogWarning($"'User Folder' value does not exist in '{generalKey.GetPath()}'.");
                     yield break;
                 }
 

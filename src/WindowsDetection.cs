@@ -186,13 +186,11 @@ public static partial class Archicad
 		{
 			if (left.AddOnPath.UseDefaultLocation)
 			{
-				var result = left with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) };
-				return result;
+				return left with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) };
 			}
 			if (right.AddOnPath.UseDefaultLocation)
 			{
-				var result = right with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) }; ;
-				return result;
+				return right with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) };
 			}
 
 			// When neither entry uses the default location, both must name the same folder
@@ -201,8 +199,7 @@ public static partial class Archicad
 			// and the exception leaves the whole detection call.
 			if ((left.AddOnPath.Path?.ToLowerInvariant().Equals(right.AddOnPath.Path?.ToLowerInvariant())) ?? (right.AddOnPath.Path == null))
 			{
-				var result = left with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) };
-				return result;
+				return left with { Version = ArchicadVersionParser.MergeVersions(left.Version, right.Version, _logger) };
 			}
 			throw new InvalidOperationException("Two different add on paths.");
 		}

@@ -63,12 +63,10 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
 
     public async Task<byte[]> ReadAllBytesAsync(string filename, CancellationToken cancellationToken = default)
     {
-        const string methodName = nameof(ReadAllBytesAsync);
         // Only the start of the call is logged; the size read is not recorded. A default token
         // cannot be canceled, so calls made without a token log the second text.
-        _logger.LogDebug(methodName + $"('{filename}', {(cancellationToken.CanBeCanceled ? nameof(cancellationToken.CanBeCanceled) : " CantBeCanceled")})");
-        var result = await _fileSystemProvider.ReadAllBytesAsync(filename, cancellationToken);
-        return result;
+        _logger.LogDebug(nameof(ReadAllBytesAsync) + $"('{filename}', {(cancellationToken.CanBeCanceled ? nameof(cancellationToken.CanBeCanceled) : " CantBeCanceled")})");
+        return await _fileSystemProvider.ReadAllBytesAsync(filename, cancellationToken);
     }
 
     public string ReadAllText(string filename)
@@ -80,29 +78,25 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(ReadAllText);
             // Length counts UTF-16 chars, not bytes, so it can differ from the size of the file on
             // disk.
-            _logger.LogDebug(methodName + $"('{filename}') <{content?.Length} chars>");
+            _logger.LogDebug(nameof(ReadAllText) + $"('{filename}') <{content?.Length} chars>");
         }
         return content;
     }
 
     public async Task<string> ReadAllTextAsync(string filename)
     {
-        const string methodName = nameof(ReadAllTextAsync);
         // Async reads log only on entry. A failure surfaces from the awaited task without a second
         // log line.
-        _logger.LogDebug(methodName + $"('{filename}')");
-        var result = await _fileSystemProvider.ReadAllTextAsync(filename);
-        return result;
+        _logger.LogDebug(nameof(ReadAllTextAsync) + $"('{filename}')");
+        return await _fileSystemProvider.ReadAllTextAsync(filename);
     }
 
     public Stream OpenRead(string filename, int? bufferSize = null)
     {
-        const string methodName = nameof(OpenRead);
         // A null bufferSize renders as an empty argument, for example OpenRead('a.txt', ).
-        _logger.LogDebug(methodName + $"('{filename}', {bufferSize})");
+        _logger.LogDebug(nameof(OpenRead) + $"('{filename}', {bufferSize})");
         // The stream is returned unwrapped, so reads through it are not logged.
         return _fileSystemProvider.OpenRead(filename, bufferSize);
     }
@@ -111,39 +105,34 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region WriteAllBytes
     public void WriteAllBytes(string filename, byte[] content)
     {
-        const string methodName = nameof(WriteAllBytes);
         // content is dereferenced for its length before delegation, so a null array throws here
         // and never reaches the inner provider.
-        _logger.LogDebug(methodName + $"('{filename}', {content.LongLength} bytes)");
+        _logger.LogDebug(nameof(WriteAllBytes) + $"('{filename}', {content.LongLength} bytes)");
         _fileSystemProvider.WriteAllBytes(filename, content);
     }
 
     public async Task WriteAllBytesAsync(string filename, byte[] content)
     {
-        const string methodName = nameof(WriteAllBytesAsync);
-        _logger.LogDebug(methodName + $"('{filename}', {content.LongLength} bytes)");
+        _logger.LogDebug(nameof(WriteAllBytesAsync) + $"('{filename}', {content.LongLength} bytes)");
         await _fileSystemProvider.WriteAllBytesAsync(filename, content);
     }
 
     public void WriteAllText(string filename, string content)
     {
-        const string methodName = nameof(WriteAllText);
         // As with the byte overloads, a null string throws while the log text is being built.
-        _logger.LogDebug(methodName + $"('{filename}', {content.Length} chars)");
+        _logger.LogDebug(nameof(WriteAllText) + $"('{filename}', {content.Length} chars)");
         _fileSystemProvider.WriteAllText(filename, content);
     }
 
     public async Task WriteAllTextAsync(string filename, string content)
     {
-        const string methodName = nameof(WriteAllTextAsync);
-        _logger.LogDebug(methodName + $"('{filename}', {content.Length} chars)");
+        _logger.LogDebug(nameof(WriteAllTextAsync) + $"('{filename}', {content.Length} chars)");
         await _fileSystemProvider.WriteAllTextAsync(filename, content);
     }
 
     public Stream OpenWrite(string filename)
     {
-        const string methodName = nameof(OpenWrite);
-        _logger.LogDebug(methodName + $"('{filename}')");
+        _logger.LogDebug(nameof(OpenWrite) + $"('{filename}')");
         // The stream comes straight from the inner provider, so writes through it are not logged;
         // the same holds for Create and CreateText.
         return _fileSystemProvider.OpenWrite(filename);
@@ -153,15 +142,13 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region Create
     public Stream Create(string filename)
     {
-        const string methodName = nameof(Create);
-        _logger.LogDebug(methodName + $"('{filename}')");
+        _logger.LogDebug(nameof(Create) + $"('{filename}')");
         return _fileSystemProvider.Create(filename);
     }
     
     public Stream Create(string filename, int bufferSize, FileOptions options)
     {
-        const string methodName = nameof(Create);
-        _logger.LogDebug(methodName + $"('{filename}', {bufferSize}, {options})");
+        _logger.LogDebug(nameof(Create) + $"('{filename}', {bufferSize}, {options})");
         return _fileSystemProvider.Create(filename, bufferSize, options);
     }
     #endregion
@@ -169,8 +156,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region CreateText
     public StreamWriter CreateText(string filename)
     {
-        const string methodName = nameof(CreateText);
-        _logger.LogDebug(methodName + $"('{filename}')");
+        _logger.LogDebug(nameof(CreateText) + $"('{filename}')");
         return _fileSystemProvider.CreateText(filename);
     }
     #endregion
@@ -187,8 +173,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(Exists);
-            _logger.LogDebug(methodName + $"('{filename}') <{exists}>");
+            _logger.LogDebug(nameof(Exists) + $"('{filename}') <{exists}>");
         }
         return exists;
     }
@@ -197,8 +182,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region Move
     public void Move(string currentPath, string newPath)
     {
-        const string methodName = nameof(Move);
-        _logger.LogDebug(methodName + $"('{currentPath}', '{newPath}')");
+        _logger.LogDebug(nameof(Move) + $"('{currentPath}', '{newPath}')");
         _fileSystemProvider.Move(currentPath, newPath);
     }
     #endregion
@@ -210,8 +194,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     /// </summary>
     public virtual void Delete(string filename)
     {
-        const string methodName = nameof(Delete);
-        _logger.LogDebug(methodName + $"('{filename}')");
+        _logger.LogDebug(nameof(Delete) + $"('{filename}')");
         _fileSystemProvider.Delete(filename);
     }
     #endregion
@@ -226,8 +209,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(DirectoryExists);
-            _logger.LogDebug(methodName + $"('{dirName}') <{exists}>)");
+            _logger.LogDebug(nameof(DirectoryExists) + $"('{dirName}') <{exists}>)");
         }
         return exists;
     }
@@ -236,8 +218,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region GetFileInfo
     public IFileInfo GetFileInfo(string filename)
     {
-        const string methodName = nameof(GetFileInfo);
-        _logger.LogDebug(methodName + $"('{filename}')");
+        _logger.LogDebug(nameof(GetFileInfo) + $"('{filename}')");
         // The returned info object comes from the inner provider unwrapped, so operations on it
         // bypass this proxy; the same applies to directory infos and watchers.
         return _fileSystemProvider.GetFileInfo(filename);
@@ -247,8 +228,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region GetDirectoryInfo
     public IDirectoryInfo GetDirectoryInfo(string dirName)
     {
-        const string methodName = nameof(GetDirectoryInfo);
-        _logger.LogDebug(methodName + $"('{dirName}')");
+        _logger.LogDebug(nameof(GetDirectoryInfo) + $"('{dirName}')");
         return _fileSystemProvider.GetDirectoryInfo(dirName);
     }
     #endregion
@@ -256,8 +236,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region CreateDirectory
     public void CreateDirectory(string dirName)
     {
-        const string methodName = nameof(CreateDirectory);
-        _logger.LogDebug(methodName + $"('{dirName}')");
+        _logger.LogDebug(nameof(CreateDirectory) + $"('{dirName}')");
         _fileSystemProvider.CreateDirectory(dirName);
     }
     #endregion
@@ -265,17 +244,15 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region EnumerateFiles
     public IEnumerable<string> EnumerateFiles(string path, string searchPattern, SearchOption searchOption)
     {
-        const string methodName = nameof(EnumerateFiles);
         // The line is written when the method is called, not when the returned sequence is
         // enumerated, and no count is logged because the sequence is passed through unchanged.
-        _logger.LogDebug(methodName + $"('{path}', '{searchPattern}', {searchOption})");
+        _logger.LogDebug(nameof(EnumerateFiles) + $"('{path}', '{searchPattern}', {searchOption})");
         return _fileSystemProvider.EnumerateFiles(path, searchPattern, searchOption);
     }
     
     public IEnumerable<string> EnumerateFiles(string path, string searchPattern, EnumerationOptions enumerationOptions)
     {
-        const string methodName = nameof(EnumerateFiles);
-        _logger.LogDebug(methodName + $"('{path}', '{searchPattern}', {enumerationOptions})");
+        _logger.LogDebug(nameof(EnumerateFiles) + $"('{path}', '{searchPattern}', {enumerationOptions})");
         return _fileSystemProvider.EnumerateFiles(path, searchPattern, enumerationOptions);
     }
     #endregion
@@ -283,8 +260,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region CreateFileSystemWatcher
     public IFileSystemWatcher CreateFileSystemWatcher(string path, string filter, WatcherSpecs specs)
     {
-        const string methodName = nameof(CreateFileSystemWatcher);
-        _logger.LogDebug(methodName + $"('{path}', '{filter}', {specs})");
+        _logger.LogDebug(nameof(CreateFileSystemWatcher) + $"('{path}', '{filter}', {specs})");
         return _fileSystemProvider.CreateFileSystemWatcher(path, filter, specs);
     }
     #endregion
@@ -292,8 +268,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region DeleteDirectory
     public virtual void DeleteDirectory(string path, bool recursive)
     {
-        const string methodName = nameof(DeleteDirectory);
-        _logger.LogDebug(methodName + $"('{path}', {recursive})");
+        _logger.LogDebug(nameof(DeleteDirectory) + $"('{path}', {recursive})");
         _fileSystemProvider.DeleteDirectory(path, recursive);
     }
     #endregion
@@ -310,8 +285,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(GetFiles);
-            _logger.LogDebug(methodName + $"('{sourceDirectory}', '{pattern}', {searchOption}) <{resultFiles?.Length} count>");
+            _logger.LogDebug(nameof(GetFiles) + $"('{sourceDirectory}', '{pattern}', {searchOption}) <{resultFiles?.Length} count>");
         }
         return resultFiles;
     }
@@ -325,10 +299,9 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(GetFiles);
             // EnumerationOptions does not override ToString, so the log shows its type name rather
             // than its settings.
-            _logger.LogDebug(methodName + $"('{sourceDirectory}', '{pattern}', {enumerationOptions}) <{resultFiles?.Length} count>");
+            _logger.LogDebug(nameof(GetFiles) + $"('{sourceDirectory}', '{pattern}', {enumerationOptions}) <{resultFiles?.Length} count>");
         }
         return resultFiles;
     }
@@ -344,8 +317,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(GetDirectories);
-            _logger.LogDebug(methodName + $"('{sourceDirectory}') <{resultDirectories?.Length} count>");
+            _logger.LogDebug(nameof(GetDirectories) + $"('{sourceDirectory}') <{resultDirectories?.Length} count>");
         }
         return resultDirectories;
     }
@@ -358,8 +330,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     /// </summary>
     public void Copy(string sourceFile, string targetFile, bool overwrite = true)
     {
-        const string methodName = nameof(Copy);
-        _logger.LogDebug(methodName + $"('{sourceFile}', '{targetFile}', {overwrite})");
+        _logger.LogDebug(nameof(Copy) + $"('{sourceFile}', '{targetFile}', {overwrite})");
         _fileSystemProvider.Copy(sourceFile, targetFile, overwrite);
     }
     #endregion
@@ -374,34 +345,29 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(ReadAllLines);
-            _logger.LogDebug(methodName + $"('{filename}') <{lines?.Length} count>");
+            _logger.LogDebug(nameof(ReadAllLines) + $"('{filename}') <{lines?.Length} count>");
         }
         return lines;
     }
 
     public async Task<string[]> ReadAllLinesAsync(string filename)
     {
-        const string methodName = nameof(ReadAllLinesAsync);
-        _logger.LogDebug(methodName + $"('{filename}')");
-        var lines = await _fileSystemProvider.ReadAllLinesAsync(filename);
-        return lines;
+        _logger.LogDebug(nameof(ReadAllLinesAsync) + $"('{filename}')");
+        return await _fileSystemProvider.ReadAllLinesAsync(filename);
     }
     #endregion
 
     #region WriteAllLines
     public void WriteAllLines(string filename, IReadOnlyCollection<string> lines)
     {
-        const string methodName = nameof(WriteAllLines);
         // lines.Count is read for the log, so a null collection throws before delegation.
-        _logger.LogDebug(methodName + $"('{filename}', {lines.Count} lines)");
+        _logger.LogDebug(nameof(WriteAllLines) + $"('{filename}', {lines.Count} lines)");
         _fileSystemProvider.WriteAllLines(filename, lines);
     }
 
     public async Task WriteAllLinesAsync(string filename, IReadOnlyCollection<string> lines)
     {
-        const string methodName = nameof(WriteAllLinesAsync);
-        _logger.LogDebug(methodName + $"('{filename}', {lines.Count} lines)");
+        _logger.LogDebug(nameof(WriteAllLinesAsync) + $"('{filename}', {lines.Count} lines)");
         await _fileSystemProvider.WriteAllLinesAsync(filename, lines);
     }
     #endregion
@@ -416,9 +382,8 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(GetTempFileName);
             // Logs the path the inner provider produced, or an empty value if it threw.
-            _logger.LogDebug(methodName + $"() <{result}>");
+            _logger.LogDebug(nameof(GetTempFileName) + $"() <{result}>");
         }
         return result;
     }
@@ -436,8 +401,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
         }
         finally
         {
-            const string methodName = nameof(GetLastWriteTime);
-            _logger.LogDebug(methodName + $"('{filename}') <{(result == default ? '-' : result)}>");
+            _logger.LogDebug(nameof(GetLastWriteTime) + $"('{filename}') <{(result == default ? '-' : result)}>");
         }
         return result;
     }
@@ -446,24 +410,21 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     #region CreateSymbolicLink
     public IFileInfo CreateSymbolicLink(string path, string pathToTarget)
     {
-        const string methodName = nameof(CreateSymbolicLink);
         // The link calls log both the link path and its target but not their result;
         // CreateFileHardLink returns its bool without logging it.
-        _logger.LogDebug(methodName + $"('{path}', '{pathToTarget}')");
+        _logger.LogDebug(nameof(CreateSymbolicLink) + $"('{path}', '{pathToTarget}')");
         return _fileSystemProvider.CreateSymbolicLink(path, pathToTarget);
     }
 
     public IDirectoryInfo CreateDirectorySymbolicLink(string path, string pathToTarget)
     {
-        const string methodName = nameof(CreateDirectorySymbolicLink);
-        _logger.LogDebug(methodName + $"('{path}', '{pathToTarget}')");
+        _logger.LogDebug(nameof(CreateDirectorySymbolicLink) + $"('{path}', '{pathToTarget}')");
         return _fileSystemProvider.CreateDirectorySymbolicLink(path, pathToTarget);
     }
 
     public bool CreateFileHardLink(string path, string pathToTarget)
     {
-        const string methodName = nameof(CreateFileHardLink);
-        _logger.LogDebug(methodName + $"('{path}', '{pathToTarget}')");
+        _logger.LogDebug(nameof(CreateFileHardLink) + $"('{path}', '{pathToTarget}')");
         return _fileSystemProvider.CreateFileHardLink(path, pathToTarget);
     }
     #endregion
@@ -476,8 +437,7 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     [SupportedOSPlatform("windows")]
     public string GetShortPathName(string path)
     {
-        const string methodName = nameof(GetShortPathName);
-        _logger.LogDebug(methodName + $"('{path}')");
+        _logger.LogDebug(nameof(GetShortPathName) + $"('{path}')");
         return _fileSystemProvider.GetShortPathName(path);
     }
     #endregion
@@ -486,24 +446,21 @@ public class FileSystemProviderLoggingProxy : IFileSystemProvider
     [SupportedOSPlatform("macos")]
     public void CreateDirectory(string path, long ownerUserId, long ownerGroupId, FileAccessPermissions permissions)
     {
-        const string methodName = nameof(CreateDirectory);
-        _logger.LogDebug(methodName + $"('{path}', owner '{ownerUserId}', group {ownerGroupId}, '{permissions}')");
+        _logger.LogDebug(nameof(CreateDirectory) + $"('{path}', owner '{ownerUserId}', group {ownerGroupId}, '{permissions}')");
         _fileSystemProvider.CreateDirectory(path, ownerUserId, ownerGroupId, permissions);
     }
 
     [SupportedOSPlatform("macos")]
     public void SetOwner(string path, long ownerUserId, long ownerGroupId)
     {
-        const string methodName = nameof(SetOwner);
-        _logger.LogDebug(methodName + $"('{path}', owner '{ownerUserId}', group {ownerGroupId})");
+        _logger.LogDebug(nameof(SetOwner) + $"('{path}', owner '{ownerUserId}', group {ownerGroupId})");
         _fileSystemProvider.SetOwner(path, ownerUserId, ownerGroupId);
     }
 
     [SupportedOSPlatform("macos")]
     public void SetPermissions(string path, FileAccessPermissions permissions)
     {
-        const string methodName = nameof(SetPermissions);
-        _logger.LogDebug(methodName + $"('{path}', '{permissions}')");
+        _logger.LogDebug(nameof(SetPermissions) + $"('{path}', '{permissions}')");
         _fileSystemProvider.SetPermissions(path, permissions);
     }
     #endregion

@@ -117,11 +117,10 @@ public class RegistryKeyLoggingProxy : Disposable, IRegistryKey
         }
         finally
         {
-            const string methodName = nameof(GetValue);
             // A missing value logs as <null>. Other values use ToString, so binary and
             // multi-string values show only their type name; SetValue formats its value the same
             // way.
-            _logger.LogDebug(methodName + $"({name}) <{value ?? "null"}> {_pathSuffix}");
+            _logger.LogDebug(nameof(GetValue) + $"({name}) <{value ?? "null"}> {_pathSuffix}");
         }
         return value;
     }
@@ -186,10 +185,9 @@ public class RegistryKeyLoggingProxy : Disposable, IRegistryKey
         }
         finally
         {
-            const string methodName = nameof(TryCreateSubKey);
             // GetPath on the new wrapper writes its own log line before this one, so each
             // successful create or open produces two lines.
-            _logger.LogDebug(methodName + $"({subkey}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
+            _logger.LogDebug(nameof(TryCreateSubKey) + $"({subkey}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
         }
         return result;
     }
@@ -210,8 +208,7 @@ public class RegistryKeyLoggingProxy : Disposable, IRegistryKey
         }
         finally
         {
-            const string methodName = nameof(TryOpenSubKey);
-            _logger.LogDebug(methodName + $"({name}, {permissionCheck}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
+            _logger.LogDebug(nameof(TryOpenSubKey) + $"({name}, {permissionCheck}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
         }
         return result;
     }
@@ -230,8 +227,7 @@ public class RegistryKeyLoggingProxy : Disposable, IRegistryKey
         }
         finally
         {
-            const string methodName = nameof(TryOpenSubKey);
-            _logger.LogDebug(methodName + $"({name}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
+            _logger.LogDebug(nameof(TryOpenSubKey) + $"({name}, out '{registryKey?.GetPath()}') <{result}> {_pathSuffix}");
         }
         return result;
     }
@@ -241,8 +237,7 @@ public class RegistryKeyLoggingProxy : Disposable, IRegistryKey
     public override string ToString()
     {
         // Forwarded without logging.
-        var result = _registryKey.ToString();
-        return result;
+        return _registryKey.ToString();
     }
     #endregion
     
