@@ -176,8 +176,8 @@ public static partial class Archicad
 		{
 			_logger.LogInformation($"Trying to register version {version} in '{path}'...");
 
-			var addOnFolder = rootDictionary.GetOrCreateFolder("Add-On Manager");
-			var includeFolder = addOnFolder.GetOrCreateFolder("Include");
+			var addOnFolder = rootDictionary.GetOrCreateFolder(ArchicadConstants.AddonManagerKeyName);
+			var includeFolder = addOnFolder.GetOrCreateFolder(ArchicadConstants.IncludeKeyName);
 
 			var existingIds = ArchicadAddon.GetIds(includeFolder.Keys);
 			// Picks the smallest positive id not yet used: with ids 1, 2 and 4, the range 1 to 4
@@ -193,7 +193,7 @@ public static partial class Archicad
 			// 4. Gaps left by earlier removals are filled before new ids are used.
 			int includeCount = existingIds.Max();
 
-			includeFolder["Include Number"] = new NSNumber(includeCount);
+			includeFolder[ArchicadConstants.NumberOfAddonsValueName] = new NSNumber(includeCount);
 
 			_logger.LogInformation($"Registered version {version} in '{path}'.");
 		}
@@ -203,12 +203,12 @@ public static partial class Archicad
 			_logger.LogInformation($"Trying to unregister version {version} in '{path}'...");
 			// A plist lacking either folder gets no edits here, though the caller still writes it
 			// back.
-			if (!rootDictionary.TryGetFolder("Add-On Manager", out var addOnFolder))
+			if (!rootDictionary.TryGetFolder(ArchicadConstants.AddonManagerKeyName, out var addOnFolder))
 			{
 				_logger.LogError("Unable to get the folder for Add-On Manager key in rootDictionary.");
 				return;
 			}
-			if (!addOnFolder.TryGetFolder("Include", out var includeFolder))
+			if (!addOnFolder.TryGetFolder(ArchicadConstants.IncludeKeyName, out var includeFolder))
 			{
 				_logger.LogError("Unable to get the folder for Include key in rootDictionary.");
 				return;
@@ -242,7 +242,7 @@ public static partial class Archicad
 					? $"No value found for '{key}'."
 					: $"'{key}' value does not contain eltador.archicad.plugin string.");
 			}
-			includeFolder["Include Number"] = new NSNumber(maxAddonId);
+			includeFolder[ArchicadConstants.NumberOfAddonsValueName] = new NSNumber(maxAddonId);
 			_logger.LogInformation($"Unregistered version {version} in '{path}'.");
 		}
 	}

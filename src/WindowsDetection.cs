@@ -140,8 +140,8 @@ public static partial class Archicad
 				return new ArchicadInstallationParameters()
 				{
 					Version = version,
-					ArchicadExecutablePath = Path.GetFileName(archicadExecutablePath).Equals("Archicad.exe", StringComparison.InvariantCultureIgnoreCase) ?
-						archicadExecutablePath : Path.Combine(archicadExecutablePath, "Archicad.exe"),
+					ArchicadExecutablePath = Path.GetFileName(archicadExecutablePath).Equals(ArchicadConstants.ExecutableName, StringComparison.InvariantCultureIgnoreCase) ?
+						archicadExecutablePath : Path.Combine(archicadExecutablePath, ArchicadConstants.ExecutableName),
 					AddOnPath = (addOnPathInInstallKey, useDefaultLocation),
 				};
 			}
@@ -155,15 +155,15 @@ public static partial class Archicad
 		/// </summary>
 		private (string? Path, bool UseDefaultLocation) FindAddOnFolderPath(IRegistryKey installKey, string archicadExecutablePath, ArchicadVersionParser.ArchicadVersion version)
 		{
-			using IRegistryKey? addOnManagerKey = installKey.TryOpenSubKey("Add-On Manager", out var key) ? key : null;
+			using IRegistryKey? addOnManagerKey = installKey.TryOpenSubKey(ArchicadConstants.AddonManagerKeyName, out var key) ? key : null;
 			bool useDefaultLocation = true;
-			if (addOnManagerKey?.GetValue("Actual Path") is not string addOnFolderPath || string.IsNullOrEmpty(addOnFolderPath))
+			if (addOnManagerKey?.GetValue(ArchicadConstants.ActualPathKeyName) is not string addOnFolderPath || string.IsNullOrEmpty(addOnFolderPath))
 			{
 				if (TryGetInstallFolder(archicadExecutablePath, out string? installFolder))
 				{
-					useDefaultLocation = addOnManagerKey?.GetValue("Default Location") is string defaultLocation && defaultLocation.Equals("%DEFAULT%", StringComparison.InvariantCultureIgnoreCase);
+					useDefaultLocation = addOnManagerKey?.GetValue(ArchicadConstants.DefaultLocationKeyName) is string defaultLocation && defaultLocation.Equals(ArchicadConstants.DefaultLocationDefaultValue, StringComparison.InvariantCultureIgnoreCase);
 
-					addOnFolderPath = Path.Combine(installFolder, "Add-Ons");
+					addOnFolderPath = Path.Combine(installFolder, ArchicadConstants.AddOnsDefaultFolderName);
 					if (!Path.Exists(addOnFolderPath))
 					{
 						Directory.CreateDirectory(addOnFolderPath);

@@ -263,28 +263,28 @@ public static partial class Archicad
 
 		private static bool RegisterArchicadPlugin(int version, IRegistryKey archicadKey, IPathResolver pathResolver)
 		{
-			string hostFileName = $"Eltador.Archicad.Plugin.Host{version}.apx";
+			string hostFileName = $"{ArchicadPluginRegistrationArgs.EltadorArchicadBaseName}{version}.apx";
 			string hostFilePath = Path.Combine(
 				pathResolver.GetArchicadNativeFolder(version)!, hostFileName);
 
 			// Missing Add-On Manager and Include keys are created. Failing to create either one
 			// reports this Archicad key as not registered.
-			if (!archicadKey.TryCreateSubKey("Add-On Manager", out var addOnManagerKey))
+			if (!archicadKey.TryCreateSubKey(ArchicadConstants.AddonManagerKeyName, out var addOnManagerKey))
 				return false;
 
 			using (addOnManagerKey)
 			{
-				if (!addOnManagerKey!.TryCreateSubKey("Include", out var includeKey))
+				if (!addOnManagerKey!.TryCreateSubKey(ArchicadConstants.IncludeKeyName, out var includeKey))
 					return false;
 
 				using (includeKey)
 				{
 					// Both values are written only when absent, so settings already chosen for
 					// this Archicad key are kept.
-					if (addOnManagerKey.GetValue("Default Location") == null)
-						addOnManagerKey.SetValue("Default Location", "%DEFAULT%", RegistryValueKind.String);
-					if (addOnManagerKey.GetValue("Use Default Location") == null)
-						addOnManagerKey.SetValue("Use Default Location", 1, RegistryValueKind.DWord);
+					if (addOnManagerKey.GetValue(ArchicadConstants.DefaultLocationKeyName) == null)
+						addOnManagerKey.SetValue(ArchicadConstants.DefaultLocationKeyName, ArchicadConstants.DefaultLocationDefaultValue, RegistryValueKind.String);
+					if (addOnManagerKey.GetValue(ArchicadConstants.UseDefaultLocationName) == null)
+						addOnManagerKey.SetValue(ArchicadConstants.UseDefaultLocationName, 1, RegistryValueKind.DWord);
 
 
 					var existingIds = ArchicadAddon.GetIds(includeKey!.GetValueNames());
@@ -300,7 +300,7 @@ public static partial class Archicad
 
 					// Include Number is stored as a string holding the highest id, for example "3"
 					// after ids 1, 2 and 3.
-					includeKey.SetValue("Include Number", includeCount.ToString(), RegistryValueKind.String);
+					includeKey.SetValue(ArchicadConstants.NumberOfAddonsValueName, includeCount.ToString(), RegistryValueKind.String);
 				}
 			}
 
@@ -488,7 +488,7 @@ public static partial class Archicad
 
 						// Opens the Include key in one step. Unlike registration nothing is
 						// created, so Archicad keys without it are skipped.
-						string includePath = $"{keyName}\\Add-On Manager\\Include";
+						string includePath = $"{keyName}\\{ArchicadConstants.AddonManagerKeyName}\\{ArchicadConstants.IncludeKeyName}";
 						if (!archicadBaseKey.TryOpenSubKey(includePath,
 							RegistryKeyPermissionCheck.ReadWriteSubTree,
 							out var includeKey))
@@ -535,7 +535,7 @@ public static partial class Archicad
 			}
 			// Example: with #1 another add-on, #2 ours and #4 another, #2 is deleted and Include
 			// Number becomes "4". When only our entries were present, it becomes "0".
-			includeKey.SetValue("Include Number", maxAddonId.ToString(), RegistryValueKind.String);
+			includeKey.SetValue(ArchicadConstants.NumberOfAddonsValueName, maxAddonId.ToString(), RegistryValueKind.String);
 		}
 
 

@@ -105,10 +105,10 @@ public class MacRegistration : IPluginRegistration
         // The preference file stores the registrations as flat dotted keys. All four keys carry
         // PluginId, which is what UnregisterRhinoInPreferences matches on. The numbers are written
         // exactly as given.
-        rootDictionary["User.PlugInRegistry.6.ad538828-dfb1-46da-8ace-55e7208ecdcd.PlugIn.FileName"] = (NSString)Path.Combine(pathResolver.GetRhinoPluginFolder(version), $"Eltador.Rhino{version}.Plugin.dll");
-        rootDictionary["User.PlugInRegistry.6.ad538828-dfb1-46da-8ace-55e7208ecdcd.Name"] = (NSString)"Eltador.Rhino.Plugin";
-        rootDictionary["User.PlugInRegistry.6.ad538828-dfb1-46da-8ace-55e7208ecdcd.LoadMode"] = (NSNumber)1;
-        rootDictionary["User.PlugInRegistry.6.ad538828-dfb1-46da-8ace-55e7208ecdcd.Type"] = (NSNumber)0x10;
+        rootDictionary[$"User.PlugInRegistry.6.{PluginId}.PlugIn.FileName"] = (NSString)Path.Combine(pathResolver.GetRhinoPluginFolder(version), $"Eltador.Rhino{version}.Plugin.dll");
+        rootDictionary[$"User.PlugInRegistry.6.{PluginId}.Name"] = (NSString)"Eltador.Rhino.Plugin";
+        rootDictionary[$"User.PlugInRegistry.6.{PluginId}.LoadMode"] = (NSNumber)1;
+        rootDictionary[$"User.PlugInRegistry.6.{PluginId}.Type"] = (NSNumber)0x10;
 
         _logger.LogInformation($"Registered {version} in '{path}'.");
     }
